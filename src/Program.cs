@@ -11,11 +11,11 @@ internal static class Program
 
     private static void Main(string[] args)
     {
-        // Fixed test values matching DiscoverAll's defaults; ParseIntOr is not applied to args
-        // here.
-        int port = 8579;
-        int timeout = 5000;
-        string broadcast = "255.255.255.255";
+        // Optional arguments [port] [timeoutMs] [broadcastAddress]; the defaults match
+        // DiscoverAll's, and a number that does not parse falls back to its default.
+        int port = args.Length > 0 ? ParseIntOr(args[0], 8579) : 8579;
+        int timeout = args.Length > 1 ? ParseIntOr(args[1], 5000) : 5000;
+        string broadcast = args.Length > 2 ? args[2] : "255.255.255.255";
 
         Console.WriteLine($"Starte UDP-Discover-Test (port={port}, timeoutMs={timeout}, broadcast={broadcast}) ...");
 
