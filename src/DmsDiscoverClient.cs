@@ -239,6 +239,7 @@ public static class DmsDiscoverClient
 
         while (bodyOffset < end)
         {
+            if (bodyOffset + 2 > end) return false;
             ushort tag = ReadUInt16BE(data, ref bodyOffset);
             if (bodyOffset + 2 > end) return false;
             ushort len = ReadUInt16BE(data, ref bodyOffset);

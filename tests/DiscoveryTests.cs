@@ -139,6 +139,7 @@ public class DiscoveryTests : IClassFixture<Responders>
             {
                 Reply(otherSeqNo, 0xC3, Tlv(0x0200, Encoding.UTF8.GetBytes("andere seq_no"))),
                 Reply(seqNo, 0x00, Tlv(0x0200, Encoding.UTF8.GetBytes("falsche Magic"))),
+                Reply(seqNo, 0xC3, Tlv(0x0200, Encoding.UTF8.GetBytes("ein Byte zu viel")), new byte[] { 2 }),
                 Reply(seqNo, 0xC3, Tlv(0x0200, Encoding.UTF8.GetBytes("gültig")), Tlv(0x0300, 1, 2), Tlv(0x0210, 0, 80, 0), Tlv(0x0211, 1, 187)),
             })
             {
