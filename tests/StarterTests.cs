@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using ClientLib;
 using Xunit;
 
@@ -145,9 +146,15 @@ public sealed class StarterTests : IDisposable
     {
         CreateBasePath("wrun32.exe");
         Copy(Path.Combine(BasePath, "setup", "client"), "installer");
+        // an installer that writes more than a pipe holds to both outputs
+        string console = Path.Combine(BasePath, "setup", "client", ClientEnvironment.INSTALLER_CONSOLE_EXECUTEABLE);
+        File.Move(console, console + ".stand-in");
+        File.WriteAllText(console, "#!/bin/sh\nyes | head -c 200000 >&2\ncase \"$*\" in *--updateOnly*) yes | head -c 200000 ;; esac\nexec \"$0.stand-in\" \"$@\"\n");
+        ProcessRunner.Run("chmod", null, "+x", console);
         string starter = CopyStarterIntoBasePath();
 
-        string output = RunStarterAt(starter);
+        string output = null;
+        Assert.True(Task.Run(() => output = RunStarterAt(starter)).Wait(TimeSpan.FromMinutes(1)), "Der Starter hängt");
 
         Assert.Contains("Versionen Installiert - Java:-, JavaClient:-", output);
         Assert.Contains("Führe eine synchrone Aktualisierung durch", output);

@@ -354,9 +354,11 @@ namespace DMSClientStarter
             process.StartInfo.RedirectStandardOutput = true;
             process.StartInfo.RedirectStandardError = true;
             process.Start();
-            // The installer's output is read only after it has exited; its JSON version answer is
-            // read from standard output, its error text from standard error when the exit code is
-            // non-zero.
+            // Both outputs are read while the installer runs, so that a full pipe can't block it;
+            // its JSON version answer is taken from standard output, its error text from standard
+            // error when the exit code is non-zero.
+            var standardOutput = process.StandardOutput.ReadToEndAsync();
+            var standardError = process.StandardError.ReadToEndAsync();
             process.WaitForExit();
 
             String allText = "";
@@ -370,11 +372,12 @@ namespace DMSClientStarter
             if (process.ExitCode != 0)
             {
                 Boolean firstLine = true;
-                while (!process.StandardError.EndOfStream)
+                var errorReader = new StringReader(standardError.Result);
+                while (errorReader.Peek() >= 0)
                 {
                     if (!firstLine)
                         allText += "\n";
-                    allText += process.StandardError.ReadLine();
+                    allText += errorReader.ReadLine();
                     firstLine = false;
                 }
                 logger.Log("Fehler beim Starten von {0}. Die Fehlermeldung lautete: {1}", applicationExecutable, allText);
@@ -383,11 +386,12 @@ namespace DMSClientStarter
             else
             {
                 Boolean firstLine = true;
-                while (!process.StandardOutput.EndOfStream)
+                var outputReader = new StringReader(standardOutput.Result);
+                while (outputReader.Peek() >= 0)
                 {
                     if (!firstLine)
                         allText += "\n";
-                    allText += process.StandardOutput.ReadLine();
+                    allText += outputReader.ReadLine();
                     firstLine = false;
                 }
             }
@@ -451,6 +455,10 @@ namespace DMSClientStarter
                     // Main disposes whatever stream is then held and deletes the file.
                     starterLock.Dispose();
                     process.Start();
+                    // Both outputs are read while the installer runs, so that a full pipe can't
+                    // block it.
+                    process.BeginOutputReadLine();
+                    standardError = process.StandardError.ReadToEndAsync();
                     process.WaitForExit();
                     starterLock = File.Open(starterLockFile, FileMode.Create, FileAccess.Write, FileShare.None);
 
@@ -458,11 +466,12 @@ namespace DMSClientStarter
                     {
                         allText = "";
                         var firstLine = true;
-                        while (!process.StandardError.EndOfStream)
+                        var errorReader = new StringReader(standardError.Result);
+                        while (errorReader.Peek() >= 0)
                         {
                             if (!firstLine)
                                 allText += "\n";
-                            allText += process.StandardError.ReadLine();
+                            allText += errorReader.ReadLine();
                             firstLine = false;
                         }
 
