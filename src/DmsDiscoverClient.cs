@@ -239,9 +239,8 @@ public static class DmsDiscoverClient
 
         while (bodyOffset < end)
         {
-            if (bodyOffset + 2 > end) return false;
+            if (bodyOffset + 4 > end) return false;
             ushort tag = ReadUInt16BE(data, ref bodyOffset);
-            if (bodyOffset + 2 > end) return false;
             ushort len = ReadUInt16BE(data, ref bodyOffset);
             // Each value must end inside the block; otherwise the whole reply is rejected, not
             // just that TLV.
