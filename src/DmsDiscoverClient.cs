@@ -211,8 +211,8 @@ public static class DmsDiscoverClient
         // both the declared header and the datagram reach 39 bytes.
         if (hdrLen >= HDR_LEN_WITH_CTX && data.Length >= HDR_LEN_WITH_CTX)
         {
-            ctxMand = data[34];
-            ctxUser = ReadUInt32BE(data, 35);
+            ctxMand = data[MIN_HDR_LEN_NO_CTX];
+            ctxUser = ReadUInt32BE(data, MIN_HDR_LEN_NO_CTX + 1);
         }
 
         // Grundchecks
