@@ -13,7 +13,7 @@ using System.Threading;
 /// </summary>
 public static class DmsDiscoverClient
 {
-    // ======= Konstanten (dein aktuelles Layout) =======
+    // ======= Konstanten =======
     private const byte MAGIC0 = 0xC3;
     private const byte MAGIC1 = 0x30;
     private const byte VERSION = 0x01;
