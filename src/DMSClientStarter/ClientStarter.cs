@@ -588,7 +588,6 @@ namespace DMSClientStarter
             {
                 return ending;
             }
-            string tmp = str;
 
             // Right(ending.Length) is the right part of the string (last ending.Length chars)
             // We start with 0 chars and try to find the ending in the string
@@ -596,14 +595,14 @@ namespace DMSClientStarter
             // This will make the str bigger and bigger - so that we find the result, or not.
             for (int idx = 0; idx <= ending.Length; idx++)
             {
-                var output = tmp + ending.Right(idx);
+                var output = str + ending.Right(idx);
                 if (output.EndsWith(ending))
                 {
                     return output;
                 }
             }
 
-            return tmp;
+            return str;
         }
 
         public static string Right(this string value, int length)
